@@ -44,7 +44,9 @@ public sealed unsafe class Game : IReloadedHooks
     private readonly Dictionary<string, nint> _grids = new();
     private readonly Dictionary<long, Delegate> _own = new();
     private readonly ConcurrentDictionary<long, Func<Delegate?>> _hooks = new();
-    private readonly ConcurrentDictionary<int, bool> _keys = new();
+    // Presses not yet read, by virtual key; a press reads as down once, then as up once.
+    private readonly Dictionary<int, int> _presses = new();
+    private readonly HashSet<int> _released = new();
     private int _padRepeat;
 
     public Game()
@@ -68,7 +70,15 @@ public sealed unsafe class Game : IReloadedHooks
             Spoken.Enqueue((text, interrupt));
             Said?.Invoke(text, interrupt);
         };
-        Hotkeys.KeyDown = vk => _keys.TryRemove(vk, out _);
+        Hotkeys.KeyDown = vk =>
+        {
+            lock (_presses)
+            {
+                if (_released.Remove(vk) || !_presses.TryGetValue(vk, out int left) || left == 0) return false;
+                _presses[vk] = left - 1;
+                return _released.Add(vk);
+            }
+        };
         Hotkeys.Focused = () => true;
         Controller.Buttons = () => Interlocked.Exchange(ref _padRepeat, 0) == 1 ? 0x0040 | 0x0080 : 0;
         ScreenCapture.Grab = () => (320, 180, new byte[320 * 180 * 4]);
@@ -152,8 +162,11 @@ public sealed unsafe class Game : IReloadedHooks
         Call(LocalizeAt, Marshal.StringToHGlobalAnsi(section), Marshal.StringToHGlobalAnsi(key),
             Marshal.StringToHGlobalAnsi(text), (nint)0);
 
-    /// <summary>The virtual key reads as down once.</summary>
-    public void Press(int vk) => _keys[vk] = true;
+    /// <summary>The virtual key reads as down once, then as up.</summary>
+    public void Press(int vk)
+    {
+        lock (_presses) _presses[vk] = _presses.GetValueOrDefault(vk) + 1;
+    }
 
     /// <summary>Both stick clicks read as held once.</summary>
     public void PadRepeat() => Interlocked.Exchange(ref _padRepeat, 1);

@@ -69,12 +69,12 @@ public class FrameworkTests
     {
         bool down = true;
         Hotkeys.KeyDown = _ => down;
-        Assert.True(Hotkeys.Pressed(0x70));
-        Assert.False(Hotkeys.Pressed(0x70));
+        Assert.True(Hotkeys.Pressed(0x41));
+        Assert.False(Hotkeys.Pressed(0x41));
         down = false;
-        Assert.False(Hotkeys.Pressed(0x70));
+        Assert.False(Hotkeys.Pressed(0x41));
         down = true;
-        Assert.True(Hotkeys.Pressed(0x70));
+        Assert.True(Hotkeys.Pressed(0x41));
 
         int buttons = 0x0040;
         Controller.Buttons = () => buttons;

@@ -21,27 +21,32 @@ public abstract class GameTest : IDisposable
         if (!start) return;
         Assert.True(Mod.Start(Game, Game.Module, Game.ModuleSize));
         Game.Start();
+        // A few frames, so that keys still down in the framework from the last test read as up.
+        Thread.Sleep(50);
     }
 
     public void Dispose() => Mod.Stop();
 
     /// <summary>Waits for the line among what is spoken from now on; returns its interrupt flag.</summary>
-    protected bool Says(string line, int timeoutMs = 3000)
+    protected bool Says(string line) => Heard(text => text == line, line).Interrupt;
+
+    /// <summary>Waits for a line that matches, after the last one heard.</summary>
+    protected (string Text, bool Interrupt) Heard(Func<string, bool> match, string what)
     {
         var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < timeoutMs)
+        while (clock.ElapsedMilliseconds < 3000)
         {
             var heard = Game.Spoken.ToArray();
             for (int i = _heard; i < heard.Length; i++)
             {
-                if (heard[i].Text != line) continue;
+                if (!match(heard[i].Text)) continue;
                 _heard = i + 1;
-                return heard[i].Interrupt;
+                return heard[i];
             }
             Thread.Sleep(10);
         }
-        Assert.Fail($"not said: '{line}'; said: {string.Join(" | ", Game.Spoken.Select(s => s.Text))}");
-        return false;
+        Assert.Fail($"not said: '{what}'; said: {string.Join(" | ", Game.Spoken.Select(s => s.Text))}");
+        return default;
     }
 
     /// <summary>Asserts that nothing is spoken for ms.</summary>
