@@ -49,12 +49,5 @@ public static class Dump
         if (toLog) Logger.Info("Dump", line);
     }
 
-    private static void Write(string line)
-    {
-        try
-        {
-            lock (Gate) File.AppendAllText(DumpPath, $"{DateTime.Now:HH:mm:ss.fff} {line}{Environment.NewLine}");
-        }
-        catch { }
-    }
+    private static void Write(string line) => Logger.Append(DumpPath, line);
 }

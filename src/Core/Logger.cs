@@ -11,16 +11,16 @@ public static class Logger
 
     internal static string LogPath => Path.Combine(AppContext.BaseDirectory, "AccessKit.log");
 
-    public static void Info(string tag, string message) => Write("INFO", tag, message);
+    public static void Info(string tag, string message) => Append(LogPath, $"INFO [{tag}] {message}");
 
-    public static void Debug(string tag, string message) => Write("DEBUG", tag, message);
+    public static void Debug(string tag, string message) => Append(LogPath, $"DEBUG [{tag}] {message}");
 
-    private static void Write(string level, string tag, string message)
+    /// <summary>Appends "HH:mm:ss.fff line" to the file; the log and the dump both write here.</summary>
+    internal static void Append(string path, string line)
     {
         try
         {
-            string line = $"{DateTime.Now:HH:mm:ss.fff} {level} [{tag}] {message}{Environment.NewLine}";
-            lock (Gate) File.AppendAllText(LogPath, line);
+            lock (Gate) File.AppendAllText(path, $"{DateTime.Now:HH:mm:ss.fff} {line}{Environment.NewLine}");
         }
         catch { }
     }
