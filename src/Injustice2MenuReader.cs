@@ -851,7 +851,7 @@ internal sealed class Injustice2MenuReader : IGameReader, IDisposable
                         // readout has been spoken, the next line starts a new text.
                         if (_strategyPending && _strategyText != null && !_strategyText.Contains(line, StringComparison.Ordinal))
                             _strategyText = _strategyText + " " + line;
-                        else
+                        else if (!_strategyPending || _strategyText == null)
                             _strategyText = line;
                         _strategyTick = Environment.TickCount;
                         _strategyPending = true;

@@ -85,6 +85,11 @@ public class ScreenTests : GameTest
         SaysNothing();
         Game.Localize("Training", "Training_Char_Batman_Overview", "Use [FP] to poke.");
         Says("Use Front Punch to poke.");
+        // A line the pending readout already holds keeps the lines before it.
+        Game.Localize("Training", "Training_Char_Batman_Overview", "Use [FP] to poke.");
+        Game.Localize("Training", "Training_Char_Batman_Zoning_Text", "Keep away.");
+        Game.Localize("Training", "Training_Char_Batman_Overview", "Use [FP] to poke.");
+        Says("Use Front Punch to poke. Keep away.");
     }
 
     [Fact]
